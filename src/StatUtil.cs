@@ -9,7 +9,7 @@ namespace ListRunEndHandler.Utilities
     public static class StatUtil
     {
 
-        private static string connectionString = @"Data Source=.\;Initial Catalog=GCrawlerProduction;Persist Security Info=True;User ID=sa;Password=<PASSWORD>";
+        private static string connectionString = @"Data Source=.;Initial Catalog=GCrawlerProduction;Persist Security Info=True;User ID=sa;Password=<PASSWORD>";
 
 
         /// <summary>
