@@ -140,6 +140,7 @@ namespace SqlServer
                 try
                 {
                     request.ReadBytes(request.ReadInt32() - 4);
+                    lock (db)
                     using (SqliteCommand cmd = db.CreateCommand())
                     {
                         if (rpc)
@@ -163,11 +164,7 @@ namespace SqlServer
                             cmd.CommandText = Encoding.Unicode.GetString(request.ReadBytes((int)(request.BaseStream.Length - request.BaseStream.Position)));
                         }
                         cmd.CommandText = Rewrite(cmd.CommandText);
-                        int affected;
-                        lock (db)
-                        {
-                            affected = Execute(cmd, w, rpc);
-                        }
+                        int affected = Execute(cmd, w, rpc);
                         Done(w, done, (short)(affected >= 0 ? 0x10 : 0), Math.Max(affected, 0));
                     }
                 }
