@@ -218,8 +218,9 @@ namespace SqlServer
         }
 
         /// <summary>
-        /// Writes each result set as COLMETADATA and ROW tokens and returns the rows affected. SQLite has no column types, so a
-        /// column is an integer or a float where all its values are, else nvarchar(max).
+        /// Writes each result set as COLMETADATA and ROW tokens and returns the rows affected. SQLite
+        /// has no column types, so a column is an integer or a float where all its values are, else
+        /// nvarchar(max).
         /// </summary>
         private static int Execute(SqliteCommand cmd, BinaryWriter w, bool rpc)
         {
